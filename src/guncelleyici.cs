@@ -103,20 +103,20 @@ namespace BelvaVel
             long hepsi = liste.Sum(d => d.boy), biten = 0;
             var sure = Stopwatch.StartNew();
             var tampon = new byte[81920];
-            foreach (var d in liste)
-            {
-                var yol = Path.Combine(Oyun, d.ad);
-                Directory.CreateDirectory(Path.GetDirectoryName(yol));
-                using (var w = new WebClient())
-                using (var giris = w.OpenRead(sunucu + "dosyalar/" + d.ad))
-                using (var cikis = File.Create(yol))
-                    for (int n; (n = giris.Read(tampon, 0, tampon.Length)) > 0; )
-                    {
-                        cikis.Write(tampon, 0, n);
-                        biten += n;
-                        Bildir(biten, hepsi, sure.Elapsed.TotalSeconds);
-                    }
-            }
+            using (var w = new WebClient())
+                foreach (var d in liste)
+                {
+                    var yol = Path.Combine(Oyun, d.ad);
+                    Directory.CreateDirectory(Path.GetDirectoryName(yol));
+                    using (var giris = w.OpenRead(sunucu + "dosyalar/" + d.ad))
+                    using (var cikis = File.Create(yol))
+                        for (int n; (n = giris.Read(tampon, 0, tampon.Length)) > 0; )
+                        {
+                            cikis.Write(tampon, 0, n);
+                            biten += n;
+                            Bildir(biten, hepsi, sure.Elapsed.TotalSeconds);
+                        }
+                }
             Bildir(biten, hepsi, sure.Elapsed.TotalSeconds);
             Tamam();
         }
@@ -124,12 +124,12 @@ namespace BelvaVel
         // "41,6 / 67,1 MB     8,4 MB/sn     3 sn"
         private void Bildir(long biten, long hepsi, double saniye)
         {
+            if (Ilerle == null) return;
             const double MB = 1024 * 1024;
             double hiz = biten / Math.Max(saniye, 0.001);
             long kalan = hiz > 0 ? (long)Math.Ceiling((hepsi - biten) / hiz) : 0;
-            if (Ilerle != null)
-                Ilerle("Güncelleniyor", hepsi > 0 ? (double)biten / hepsi : 1,
-                    string.Format(Virgul, "{0:0.0} / {1:0.0} MB     {2:0.0} MB/sn     {3} sn", biten / MB, hepsi / MB, hiz / MB, kalan));
+            Ilerle("Güncelleniyor", hepsi > 0 ? (double)biten / hepsi : 1,
+                string.Format(Virgul, "{0:0.0} / {1:0.0} MB     {2:0.0} MB/sn     {3} sn", biten / MB, hepsi / MB, hiz / MB, kalan));
         }
 
         public void Tamam()
