@@ -74,11 +74,14 @@ namespace BelvaVel
             Shown += (s, e) => Baslat(false);
         }
 
-        // kaynak yoksa null doner
+        // kaynak yoksa null doner; GDI+ akisi resim yasadikca okudugu icin akistan bagimsiz bir kopya doner
         private static Image Resim2(string ad)
         {
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(ad))
-                return s == null ? null : new Bitmap(s);
+            {
+                if (s == null) return null;
+                using (var b = new Bitmap(s)) return new Bitmap(b);
+            }
         }
 
         /// <summary>
