@@ -51,8 +51,8 @@ namespace BelvaVel
             // The icon is optional; if it cannot be extracted the window keeps the default icon.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
 
-            arka = Resim2("arka.png");
-            amblem = Resim2("amblem.png");
+            arka = KaynakResim("arka.png");
+            amblem = KaynakResim("amblem.png");
             fB = new Font("Segoe UI", 15f * k, FontStyle.Bold, GraphicsUnit.Pixel);
             fO = new Font("Segoe UI", 13f * k, FontStyle.Regular, GraphicsUnit.Pixel);
             fK = new Font("Segoe UI", 11.5f * k, FontStyle.Regular, GraphicsUnit.Pixel);
@@ -75,7 +75,7 @@ namespace BelvaVel
         }
 
         // kaynak yoksa null doner; GDI+ akisi resim yasadikca okudugu icin akistan bagimsiz bir kopya doner
-        private static Image Resim2(string ad)
+        private static Image KaynakResim(string ad)
         {
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(ad))
             {
