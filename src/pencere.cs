@@ -33,7 +33,7 @@ namespace BelvaVel
         private static readonly Color AltinK = Color.FromArgb(146, 92, 50);
         private static readonly Color Krem = Color.FromArgb(240, 228, 200);
         private static readonly Color Soluk = Color.FromArgb(146, 156, 176);
-        private static readonly Color Kan = Color.FromArgb(76, 164, 240);
+        private static readonly Color Mavi = Color.FromArgb(76, 164, 240);
 
         public Pencere(Guncelleyici g, bool yeni, bool deneme)
         {
@@ -225,7 +225,7 @@ namespace BelvaVel
                 using (var kb = new SolidBrush(AltinK)) c.FillRectangle(kb, cub.X + cub.Width * p, cub.Y, cub.Width * .22f, cub.Height);
             }
             else if (inme > 0)
-                using (var kb = new LinearGradientBrush(new RectangleF(cub.X - 1, cub.Y - 1, cub.Width + 2, cub.Height + 2), hazir ? Color.FromArgb(20, 62, 124) : Color.FromArgb(150, 96, 30), hazir ? Kan : Altin, 0f))
+                using (var kb = new LinearGradientBrush(new RectangleF(cub.X - 1, cub.Y - 1, cub.Width + 2, cub.Height + 2), hazir ? Color.FromArgb(20, 62, 124) : Color.FromArgb(150, 96, 30), hazir ? Mavi : Altin, 0f))
                     c.FillRectangle(kb, cub.X, cub.Y, (float)(cub.Width * inme), cub.Height);
             using (var kc = new Pen(AltinK, k)) c.DrawRectangle(kc, cub.X, cub.Y, cub.Width, cub.Height);
 
@@ -258,7 +258,7 @@ namespace BelvaVel
             if (g.Son != null && g.Son.notlar != null)
                 foreach (var sur in g.Son.notlar)
                 {
-                    using (var bz = new SolidBrush(Kan)) c.DrawString("Sürüm " + sur.surum, fO, bz, alan.X, y);
+                    using (var bz = new SolidBrush(Mavi)) c.DrawString("Sürüm " + sur.surum, fO, bz, alan.X, y);
                     using (var bz = new SolidBrush(Soluk))
                     using (var sf = new StringFormat { Alignment = StringAlignment.Far })
                         c.DrawString(sur.tarih ?? "", fK, bz, new RectangleF(alan.X, y + k, alan.Width, 20 * k), sf);
