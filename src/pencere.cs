@@ -323,12 +323,11 @@ namespace BelvaVel
 
         private string Bul(Point p)
         {
-            RectangleF r;
-            if ((r = rOyna).Contains(p)) return "oyna";
-            if ((r = rKapat).Contains(p)) return "kapat";
-            if ((r = rKucult).Contains(p)) return "kucult";
-            if ((r = rOnar).Contains(p)) return "onar";
-            if ((r = rKlasor).Contains(p)) return "klasor";
+            if (rOyna.Contains(p)) return "oyna";
+            if (rKapat.Contains(p)) return "kapat";
+            if (rKucult.Contains(p)) return "kucult";
+            if (rOnar.Contains(p)) return "onar";
+            if (rKlasor.Contains(p)) return "klasor";
             return null;
         }
 
