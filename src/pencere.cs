@@ -216,17 +216,17 @@ namespace BelvaVel
             using (var kg = new SolidBrush(Color.FromArgb(220, 16, 14, 16))) c.FillRectangle(kg, cub);
             // A negative oran means progress is unknown and draws the sliding block. In the ready
             // states the bar is full, and in error or open states it is empty.
-            double inme = hazir ? 1 : (hal == Hal.Kontrol || hal == Hal.Guncelle ? oran : 0);
-            if (inme < 0)
+            double dolu = hazir ? 1 : (hal == Hal.Kontrol || hal == Hal.Guncelle ? oran : 0);
+            if (dolu < 0)
             {
                 // The block start swings between 0 and 0.78 of the bar width, and the block is
                 // 0.22 wide, so it never runs past the right end.
                 float p = (float)((Math.Sin(t * 2.4) * .5 + .5) * .78);
                 using (var kb = new SolidBrush(AltinK)) c.FillRectangle(kb, cub.X + cub.Width * p, cub.Y, cub.Width * .22f, cub.Height);
             }
-            else if (inme > 0)
+            else if (dolu > 0)
                 using (var kb = new LinearGradientBrush(new RectangleF(cub.X - 1, cub.Y - 1, cub.Width + 2, cub.Height + 2), hazir ? Color.FromArgb(20, 62, 124) : Color.FromArgb(150, 96, 30), hazir ? Mavi : Altin, 0f))
-                    c.FillRectangle(kb, cub.X, cub.Y, (float)(cub.Width * inme), cub.Height);
+                    c.FillRectangle(kb, cub.X, cub.Y, (float)(cub.Width * dolu), cub.Height);
             using (var kc = new Pen(AltinK, k)) c.DrawRectangle(kc, cub.X, cub.Y, cub.Width, cub.Height);
 
             if (ayrinti != "") Yazi(c, ayrinti, fK, Soluk, 30, 491);
